@@ -8,8 +8,6 @@ using System.Text.Json;
 
 namespace ACAShared;
 
-internal enum AcaPageKind { Mailing, Form, Continuation, Blank, Transmittal, Instructions }
-
 /// <summary>
 /// TemplatePage indexes the packet's pages for form slots, selects instruction back page 1 or 2,
 /// and is -1 for the generated mailing and blank pages.
