@@ -58,7 +58,7 @@ internal static class CalibrationSheets
                 bool mailing = pageIndex == 0;
                 // This is called after scaling and centring, so whatever it applies to g is
                 // combined with that transform.
-                PrintAlignment.Apply(g, mailing ? AcaPageKind.Address : AcaPageKind.Form);
+                PrintAlignment.Apply(g, mailing ? AcaPageKind.Mailing : AcaPageKind.Form);
                 DrawTarget(g, mailing);
             }
             finally { g.Restore(save); }

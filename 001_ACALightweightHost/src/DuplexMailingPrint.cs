@@ -497,6 +497,6 @@ internal static class DuplexMailingPrint
             new[] { AnnualUsage.FromPacket(packet) });
         // The document is disposed when Print returns, after AcaPrinterSelection has handled it.
         using var document = CreateDocument(packet);
-        AcaPrinterSelection.Print(owner, document, showDialog: true);
+        AcaPrinterSelection.Print(owner, document, duplex: true);
     }
 }
