@@ -196,3 +196,14 @@ public static class XlsViaExcel
         }
     }
 }
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainWindow());
+    }
+}
