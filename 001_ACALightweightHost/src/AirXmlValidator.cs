@@ -41,16 +41,19 @@ internal static class AirXmlValidator
         // passing.
         if(schema!=null&&!schema.GlobalElements.Contains(new XmlQualifiedName(root,ns)))issues.Add("ERROR: No supplied XSD defines the document root ("+root+").");
         string? year=null;long? fileBytes=null;string? testCode=null,checksum=null;
-        while(reader.Read())
+        // Reading an element's content leaves the reader on the node after it, so the loop moves
+        // on by itself only where nothing was read.
+        while(!reader.EOF)
         {
-            if(reader.NodeType!=XmlNodeType.Element)continue;
+            if(reader.NodeType!=XmlNodeType.Element){reader.Read();continue;}
             string name=reader.LocalName;
             // PaymentYr and TaxYr feed the same slot, and the last one read wins; a value longer
             // than 10 characters resets it to null.
             if(name==("PaymentYr")||name==("TaxYr")){year=reader.ReadElementContentAsString();if(year!.Length>10)year=null;}
             else if(reader.LocalName==("TestFileCd"))testCode=reader.ReadElementContentAsString();
             else if(reader.LocalName==("ChecksumAugmentationNum"))checksum=reader.ReadElementContentAsString();
-            else if(reader.LocalName==("AttachmentByteSizeNum")&&long.TryParse(reader.ReadElementContentAsString(),out long byteCount))fileBytes=byteCount;
+            else if(reader.LocalName==("AttachmentByteSizeNum")){if(long.TryParse(reader.ReadElementContentAsString(),out long byteCount))fileBytes=byteCount;}
+            else reader.Read();
         }
         return (root,ns,year,fileBytes,testCode,checksum);
     }

@@ -185,6 +185,15 @@ public sealed class XmlTests : ProfileTest
     }
 
     [Fact]
+    public void PairCheckReadsAManifestWrittenWithoutWhitespace()
+    {
+        var (manifest, data) = ExportedPair();
+        XDocument.Load(manifest).Save(manifest, SaveOptions.DisableFormatting);
+        var check = AirXmlValidator.InspectPair(manifest, data, Schemas);
+        Assert.True(Property<bool>(check, "localAatsStructuralChecksPass"));
+    }
+
+    [Fact]
     public void PairCheckWithoutSchemasDoesNotPassAndOneFileTwiceIsRefused()
     {
         var (manifest, data) = ExportedPair();
