@@ -39,7 +39,7 @@ internal static class AirAcknowledgment
         // optional and case is ignored.
         Match filename=Regex.Match(Path.GetFileName(path),@"^Ack_((?:AATS)?1094[BC]-[0-9]{2}-[0-9]{8})(?:_|\.)",RegexOptions.IgnoreCase);
         string receipt=receiptIds.FirstOrDefault()??(filename.Success?filename.Groups[1].Value:"");
-        if(filename.Success&&receiptIds.Length==1&&!string.Equals(receipt,filename.Groups[1].Value,StringComparison.Ordinal))throw new InvalidDataException("Receipt in filename disagrees with acknowledgment content.");
+        if(filename.Success&&receiptIds.Length==1&&!string.Equals(receipt,filename.Groups[1].Value,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Receipt in filename disagrees with acknowledgment content.");
         // The source is XML when the content gave exactly one receipt, Filename only when it gave
         // none but the name matched, and otherwise Unknown with an empty receipt.
         string source=receiptIds.Length==1?"XML":filename.Success?"Filename only":"Unknown";

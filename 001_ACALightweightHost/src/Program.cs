@@ -91,6 +91,8 @@ public static class XlsViaExcel
             {
                 object? sheet = null;
                 object? used = null;
+                object? usedRows = null;
+                object? usedColumns = null;
                 try
                 {
                     sheet = wss.Item[idx];
@@ -100,8 +102,10 @@ public static class XlsViaExcel
                     dynamic range = used;
                     int row = (int)range.Row;
                     int col = (int)range.Column;
-                    int rows = (int)range.Rows.Count;
-                    int cols = (int)range.Columns.Count;
+                    usedRows = range.Rows;
+                    usedColumns = range.Columns;
+                    int rows = (int)((dynamic)usedRows).Count;
+                    int cols = (int)((dynamic)usedColumns).Count;
                     // cellTotal accumulates across sheets and is only updated when the row and
                     // column checks pass. For example, two 1000x1000 sheets total 2,000,000, and a
                     // third sheet of 1000x1001 raises the total to 3,001,000, which fails.
@@ -142,6 +146,8 @@ public static class XlsViaExcel
                 {
                     // Each sheet's references are released within its own iteration, including on
                     // the SIZE_LIMIT return.
+                    Release(usedColumns);
+                    Release(usedRows);
                     Release(used);
                     Release(sheet);
                 }
