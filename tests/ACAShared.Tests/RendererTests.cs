@@ -24,7 +24,7 @@ public sealed class RendererTests : IDisposable
 #else
         const string configuration = "Release";
 #endif
-        return Path.Combine(dir.FullName, "002_ACAShared", "bin", configuration, "net10.0", "ACAShared.dll");
+        return Path.Combine(dir.FullName, "ACAShared", "bin", configuration, "net10.0", "ACAShared.dll");
     }
 
     private static (int Code, JsonElement Answer) Render(object request)
