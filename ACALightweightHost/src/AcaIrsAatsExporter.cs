@@ -139,10 +139,10 @@ internal static class AcaIrsAatsExporter
         var vendor = A("VendorInformationGrp", A("VendorCd", "V"), Contact(test ? contactFirst : Required(profile, "vendorFirst", "software vendor first name"), test ? contactLast : Required(profile, "vendorLast", "software vendor last name")), A("ContactPhoneNum", test ? phone : Phone(Required(profile, "vendorPhone", "software vendor telephone"))));
         // A fresh GUID joined by colons with the TCC and fixed segments; a D-format GUID has no
         // colons, so Split(':')[0] in VerifySavedPair returns exactly the GUID.
-        var utc = Guid.NewGuid().ToString("D", System.Globalization.CultureInfo.InvariantCulture) + ":SYS12:" + tcc + "::T";
+        var transmissionId = Guid.NewGuid().ToString("D", System.Globalization.CultureInfo.InvariantCulture) + ":SYS12:" + tcc + "::T";
         // Seconds precision with a literal Z; the format does not convert, so callers must pass a
         // UTC time.
-        var uiHeader = new XElement(BusinessHeader + "ACABusinessHeader", new XAttribute(Wsu + "Id", "ID1"), A("UniqueTransmissionId", utc), I("Timestamp", timestampUtc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture)));
+        var uiHeader = new XElement(BusinessHeader + "ACABusinessHeader", new XAttribute(Wsu + "Id", "ID1"), A("UniqueTransmissionId", transmissionId), I("Timestamp", timestampUtc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture)));
         var titleParts = new List<object> { A("BusinessNameLine1Txt", line1) }; if (line2.Length > 0) titleParts.Add(A("BusinessNameLine2Txt", line2));
         // Children are listed in schema order; OriginalReceiptId is null unless the type is R, and
         // XElement skips null content, so no empty element is written.
@@ -313,14 +313,14 @@ internal static class AcaIrsAatsExporter
         // The schemas are loaded once and used for every data file, manifest and saved-file check;
         // families rejects a second B or C.
         var schemas = OfficialSchemas(); var prepared = new List<PendingPair>(); var families = new HashSet<char>();
-        foreach (var coding in pairs.EnumerateArray())
+        foreach (var group in pairs.EnumerateArray())
         {
-            var formFamily = Val(coding, "letter"); if (formFamily is not ("B" or "C")) throw new InvalidDataException("Unknown ACA form family."); var letter = formFamily[0];
+            var formFamily = Val(group, "letter"); if (formFamily is not ("B" or "C")) throw new InvalidDataException("Unknown ACA form family."); var letter = formFamily[0];
             if (filingType == "R") { var oldReceipt = Val(settings, "originalReceiptId"); if (!oldReceipt.Contains("1094" + letter + "-", StringComparison.Ordinal)) throw new InvalidDataException("Replacement receipt form family does not match."); }
             if (!families.Add(letter)) throw new InvalidDataException("Duplicate ACA form family in request.");
             // The raw size is checked before parsing; the formatted bytes are checked again,
             // because indentation can change the length.
-            var xml = Required(coding, "xml", "form-data XML"); if (Utf8.GetByteCount(xml) > MaxPayloadBytes) throw new InvalidDataException("A form-data XML exceeds 95 MB.");
+            var xml = Required(group, "xml", "form-data XML"); if (Utf8.GetByteCount(xml) > MaxPayloadBytes) throw new InvalidDataException("A form-data XML exceeds 95 MB.");
             XDocument parsedDocument;
             // DTDs are prohibited and no resolver is set, so a document with a DOCTYPE fails to
             // parse.
@@ -353,7 +353,7 @@ internal static class AcaIrsAatsExporter
             CheckXsd(dataBytes, schemas, $"Form 1094/1095-{letter} XML");
             // recipientCount may be zero, for a 1094-C-only correction; transmittalCount must be
             // at least 1, and a value such as "3.0" fails int parsing.
-            if (!int.TryParse(Val(coding, "recipientCount"), out int recipientCount) || recipientCount < 0 || !int.TryParse(Val(coding, "transmittalCount"), out int payerCount) || payerCount < 1) throw new InvalidDataException("The 1094/1095 record counts are missing.");
+            if (!int.TryParse(Val(group, "recipientCount"), out int recipientCount) || recipientCount < 0 || !int.TryParse(Val(group, "transmittalCount"), out int payerCount) || payerCount < 1) throw new InvalidDataException("The 1094/1095 record counts are missing.");
             VerifyCorrectionComposition(parsedDocument, letter, filingType, recipientCount, payerCount);
             // Names use a millisecond UTC stamp. If either name already exists in the folder, or
             // an earlier pair in this request used it, the stamp moves forward 1 ms and the name

@@ -80,22 +80,21 @@ internal static class CalibrationSheets
         Label(mailing ? "SIDE 1 — ADDRESS PAPER TEST" : "SIDE 2 — FORM PAPER TEST", 42, 33, title);
         Label("No taxpayer data · US Letter portrait · developmental printer registration only", 42, 58, small);
         Label("Tick spacing: 72 layout points (may shrink on printers using fit-to-area).", 42, 74, small);
-        // The loop value is used as the x coordinate, so these are vertical lines at x = 54, 90,
-        // …, 558, running from y 121 to 706.
-        for (int y = 54; y <= 558; y += 36)
+        // Vertical lines at x = 54, 90, …, 558, running from y 121 to 706.
+        for (int x = 54; x <= 558; x += 36)
         {
             // Lines whose offset from 54 is a multiple of 72 (54, 126, 198…) use the heavier style
             // and the lines between them are grey. Copying the pen lets each one be disposed on
             // every pass.
-            using var p = (y - 54) % 72 == 0 ? new Pen(main.Color, main.Width) : new Pen(grid.Color, grid.Width);
-            g.DrawLine(p, y, 121, y, 706);
+            using var p = (x - 54) % 72 == 0 ? new Pen(main.Color, main.Width) : new Pen(grid.Color, grid.Width);
+            g.DrawLine(p, x, 121, x, 706);
         }
-        // Here the loop value is the y coordinate, so these are horizontal lines at y = 121, 157,
-        // …, 697 across x 54 to 558. They are heavy every 72 points, the same as above.
-        for (int x = 121; x <= 697; x += 36)
+        // Horizontal lines at y = 121, 157, …, 697 across x 54 to 558. They are heavy every 72
+        // points, the same as above.
+        for (int y = 121; y <= 697; y += 36)
         {
-            using var p = (x - 121) % 72 == 0 ? new Pen(main.Color, main.Width) : new Pen(grid.Color, grid.Width);
-            g.DrawLine(p, 54, x, 558, x);
+            using var p = (y - 121) % 72 == 0 ? new Pen(main.Color, main.Width) : new Pen(grid.Color, grid.Width);
+            g.DrawLine(p, 54, y, 558, y);
         }
         // One large cross marks the centre of the target and four small crosses mark its corners.
         Cross(g, 306, 409, 18);

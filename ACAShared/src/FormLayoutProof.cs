@@ -210,10 +210,10 @@ internal static class FormLayoutProof
         // Column 0 reads the recipient-level value, and column i reads element i-1, so JAN comes
         // from index 0. Each cell prints at most eight characters.
         for(var r=0;r<4;r++){var y=305+r*55;p.Text(offerLabels[r],28,y+12,8,true,24);for(var i=0;i<13;i++){var x=labelWidth+cw*i;p.Box(x,y,cw,55);var value=i==0?Str(recipient,offerKeys[r]):At(monthly,offerKeys[r],i-1);p.Text(value,x+3,y+15,7,false,8);}}
-        var all13=Get(recipient,"covered"); var covered13=all13.ValueKind==JsonValueKind.Array?all13.GetArrayLength():0;
+        var coveredAll=Get(recipient,"covered"); var totalCovered=coveredAll.ValueKind==JsonValueKind.Array?coveredAll.GetArrayLength():0;
         // Covered people go on separate pages, thirteen per sheet from sheet 2, and thirteen rows
         // from top 112 end at 505. With no covered people only the first page is produced.
-        var cp13=2; for(var start=0;start<covered13;start+=13){var pg=new Page(pdf,normal,bold,"1095-C",year,cp13++,"PART III - Covered persons"); pg.Band("PART III - COVERED INDIVIDUALS (CHECK SELF-INSURED APPLICABILITY)",57); pg.Text($"Employee: {Name(recipient)}  |  SSN: {Mask(Str(recipient,"tin"))}",26,84,9,false,110); CoverageRows(pg,all13,start,Math.Min(13,covered13-start),112,true,29);}
+        var sheet=2; for(var start=0;start<totalCovered;start+=13){var pg=new Page(pdf,normal,bold,"1095-C",year,sheet++,"PART III - Covered persons"); pg.Band("PART III - COVERED INDIVIDUALS (CHECK SELF-INSURED APPLICABILITY)",57); pg.Text($"Employee: {Name(recipient)}  |  SSN: {Mask(Str(recipient,"tin"))}",26,84,9,false,110); CoverageRows(pg,coveredAll,start,Math.Min(13,totalCovered-start),112,true,29);}
     }
 
     /// <summary>
