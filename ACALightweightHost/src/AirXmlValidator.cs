@@ -49,10 +49,10 @@ internal static class AirXmlValidator
             string name=reader.LocalName;
             // PaymentYr and TaxYr feed the same slot, and the last one read wins; a value longer
             // than 10 characters resets it to null.
-            if(name==("PaymentYr")||name==("TaxYr")){year=reader.ReadElementContentAsString();if(year!.Length>10)year=null;}
-            else if(reader.LocalName==("TestFileCd"))testCode=reader.ReadElementContentAsString();
-            else if(reader.LocalName==("ChecksumAugmentationNum"))checksum=reader.ReadElementContentAsString();
-            else if(reader.LocalName==("AttachmentByteSizeNum")){if(long.TryParse(reader.ReadElementContentAsString(),out long byteCount))fileBytes=byteCount;}
+            if(name=="PaymentYr"||name=="TaxYr"){year=reader.ReadElementContentAsString();if(year.Length>10)year=null;}
+            else if(name=="TestFileCd")testCode=reader.ReadElementContentAsString();
+            else if(name=="ChecksumAugmentationNum")checksum=reader.ReadElementContentAsString();
+            else if(name=="AttachmentByteSizeNum"){if(long.TryParse(reader.ReadElementContentAsString(),out long byteCount))fileBytes=byteCount;}
             else reader.Read();
         }
         return (root,ns,year,fileBytes,testCode,checksum);
@@ -74,7 +74,7 @@ internal static class AirXmlValidator
         }
         List<string> manifestIssues=new(),dataIssues=new();
         var manifest=Inspect(manifestPath,schema,manifestIssues);var data=Inspect(formDataPath,schema,dataIssues);
-        FileInfo dataInfo=new(formDataPath);long actualBytes=dataInfo.Length;
+        long actualBytes=new FileInfo(formDataPath).Length;
         bool byteMatch=manifest.formDataSize.HasValue&&manifest.formDataSize.Value==actualBytes;
         string actualHash=Convert.ToHexString(HashFile(formDataPath)).ToLowerInvariant();
         // The declared checksum must be present and equal the lowercase hex SHA-256 of the data
