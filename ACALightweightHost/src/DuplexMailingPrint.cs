@@ -168,7 +168,7 @@ internal static class DuplexMailingPrint
     {
         // Builds the same duplex plan that CreateDocument prints, so this count matches the
         // printed page total.
-        return ACAShared.AcaSheetPlan.Build(packet, true).Count;
+        return AcaSheetPlan.Build(packet, true).Count;
     }
 
     private static PrintDocument CreateDocument(JsonElement packet)
@@ -193,7 +193,7 @@ internal static class DuplexMailingPrint
         var ordinal = 0;
         // The plan is built once, when the document is created, and the handlers below capture it.
         // PrintPage indexes it by position.
-        IReadOnlyList<AcaPageSlot> pages = ACAShared.AcaSheetPlan.Build(packet, true);
+        IReadOnlyList<AcaPageSlot> pages = AcaSheetPlan.Build(packet, true);
         var totalPages = pages.Count;
         // Resetting here makes a second print run of the same document start again at the first
         // slot.
@@ -289,7 +289,7 @@ internal static class DuplexMailingPrint
     {
         // AcaInstructionLayout decides both the image file and its box from the form, the mailing
         // flag and the template page.
-        var (file, x, y, w, h) = ACAShared.AcaInstructionLayout.Placement(
+        var (file, x, y, w, h) = AcaInstructionLayout.Placement(
             form, mailing, templatePage);
         DrawInstructionImage(g, file, x, y, w, h);
     }
@@ -300,7 +300,7 @@ internal static class DuplexMailingPrint
         using var path = new GraphicsPath();
         using var brush = new SolidBrush(Color.Black);
         // All lines go into one path and are filled once at the end.
-        foreach (var line in ACAShared.AcaMailingLayout.Lines(packet))
+        foreach (var line in AcaMailingLayout.Lines(packet))
         {
             if (string.IsNullOrWhiteSpace(line.Value)) continue;
             // AddString places the top of the text cell at the given point. Subtracting the scaled
@@ -457,7 +457,7 @@ internal static class DuplexMailingPrint
     {
         // Unlike printing, the duplex flag comes from the caller, and the plan is rebuilt on every
         // call.
-        IReadOnlyList<AcaPageSlot> pages = ACAShared.AcaSheetPlan.Build(packet, duplex);
+        IReadOnlyList<AcaPageSlot> pages = AcaSheetPlan.Build(packet, duplex);
         if (localPage < 0 || localPage >= pages.Count)
             throw new ArgumentOutOfRangeException(nameof(localPage));
         DrawPlannedPage(graphics, packet, pages[localPage]);
@@ -470,7 +470,7 @@ internal static class DuplexMailingPrint
         // cannot throw. The single packet is wrapped as a one-record duplex job request.
         var pdfRequest = JsonSerializer.SerializeToElement(new
         {
-            contract = "aca-print-job-v1",
+            contract = FormProofPrinter.Contract,
             recordType = Value(packet, "recordType"),
             taxYear = Child(packet, "taxYear").GetInt32(),
             duplex = true,

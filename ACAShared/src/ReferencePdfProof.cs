@@ -11,10 +11,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using System.Buffers.Binary;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
+using ACAShared;
 internal static class ReferencePdfProof{private const string Lib="libhpdf.dll";internal const string BatchContract="aca-bulk-pdf-v1";
  [DllImport(Lib, EntryPoint="HPDF_SetCompressionMode", CallingConvention=CallingConvention.StdCall)] private static extern uint HPDF_SetCompressionMode(IntPtr doc,uint mode);
  [DllImport(Lib, EntryPoint="HPDF_LoadPngImageFromFile", CharSet=CharSet.Ansi, CallingConvention=CallingConvention.StdCall)] private static extern IntPtr HPDF_LoadPngImageFromFile(IntPtr doc,string path);
@@ -35,7 +34,7 @@ internal static class ReferencePdfProof{private const string Lib="libhpdf.dll";i
  /// half-width equals mark.Font. For example, Font 4 at page point (100,200) strokes
  /// (96,196)–(104,204) and (96,204)–(104,196). Blank values draw nothing, even for checks.
  /// </summary>
- private static void RotatedField(IntPtr page,IntPtr font,ACAShared.AcaMark mark,float dataX,float dataY){if(string.IsNullOrWhiteSpace(mark.Value))return;var t=new string(mark.Value.Select(ch=>ch is '\t' or '\n' or '\r'?' ':(ch<32||ch>255?'?':ch)).ToArray());if(mark.Check){float radius=mark.Font;float px=mark.Y+dataX,py=mark.X-dataY;Check(LayoutNative.HPDF_Page_SetLineWidth(page,.9f));Check(LayoutNative.HPDF_Page_MoveTo(page,px-radius,py-radius));Check(LayoutNative.HPDF_Page_LineTo(page,px+radius,py+radius));Check(LayoutNative.HPDF_Page_MoveTo(page,px-radius,py+radius));Check(LayoutNative.HPDF_Page_LineTo(page,px+radius,py-radius));Check(LayoutNative.HPDF_Page_Stroke(page));return;}Check(PdfNative.HPDF_Page_BeginText(page));Check(PdfNative.HPDF_Page_SetFontAndSize(page,font,mark.Font));Check(HPDF_Page_SetTextMatrix(page,0,1,-1,0,mark.Y+dataX,mark.X-dataY));Check(HPDF_Page_ShowText(page,t));Check(PdfNative.HPDF_Page_EndText(page));}
+ private static void RotatedField(IntPtr page,IntPtr font,AcaMark mark,float dataX,float dataY){if(string.IsNullOrWhiteSpace(mark.Value))return;var t=new string(mark.Value.Select(ch=>ch is '\t' or '\n' or '\r'?' ':(ch<32||ch>255?'?':ch)).ToArray());if(mark.Check){float radius=mark.Font;float px=mark.Y+dataX,py=mark.X-dataY;Check(LayoutNative.HPDF_Page_SetLineWidth(page,.9f));Check(LayoutNative.HPDF_Page_MoveTo(page,px-radius,py-radius));Check(LayoutNative.HPDF_Page_LineTo(page,px+radius,py+radius));Check(LayoutNative.HPDF_Page_MoveTo(page,px-radius,py+radius));Check(LayoutNative.HPDF_Page_LineTo(page,px+radius,py-radius));Check(LayoutNative.HPDF_Page_Stroke(page));return;}Check(PdfNative.HPDF_Page_BeginText(page));Check(PdfNative.HPDF_Page_SetFontAndSize(page,font,mark.Font));Check(HPDF_Page_SetTextMatrix(page,0,1,-1,0,mark.Y+dataX,mark.X-dataY));Check(HPDF_Page_ShowText(page,t));Check(PdfNative.HPDF_Page_EndText(page));}
  /// <summary>
  /// baselineY is measured from the top of the page, so 792 - baselineY converts it to LibHaru's
  /// bottom-up y. Characters outside 32–255 become '?'.
@@ -45,10 +44,10 @@ internal static class ReferencePdfProof{private const string Lib="libhpdf.dll";i
  /// Batch mode is chosen only by the bulk contract. A single request is validated as its own record
  /// in the loop below.
  /// </summary>
- internal static void Run(JsonElement request){bool batch=ACAShared.AcaFormFields.Str(request,"contract",100)==BatchContract;string output=ACAShared.AcaFormFields.Str(request,"outputPath",1024);if(!Path.IsPathFullyQualified(output)||!output.EndsWith(".pdf",StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Invalid output path.");JsonElement records=batch?ACAShared.AcaFormFields.Get(request,"records"):default;if(batch&&(records.ValueKind!=JsonValueKind.Array||records.GetArrayLength() is < 1 or > 5000))throw new InvalidDataException("Invalid PDF batch size.");
+ internal static void Run(JsonElement request){bool batch=AcaFormFields.Str(request,"contract",100)==BatchContract;string output=AcaFormFields.Str(request,"outputPath",1024);if(!Path.IsPathFullyQualified(output)||!output.EndsWith(".pdf",StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Invalid output path.");JsonElement records=batch?AcaFormFields.Get(request,"records"):default;if(batch&&(records.ValueKind!=JsonValueKind.Array||records.GetArrayLength() is < 1 or > 5000))throw new InvalidDataException("Invalid PDF batch size.");
  // Duplex is read from the request only in batch mode; single records take it from their own
  // contract below.
- IEnumerable<JsonElement> items=batch?records.EnumerateArray().ToArray():new[]{request};bool requestedDuplex=batch&&ACAShared.AcaFormFields.Get(request,"duplex").ValueKind==JsonValueKind.True;
+ IEnumerable<JsonElement> items=batch?records.EnumerateArray().ToArray():new[]{request};bool requestedDuplex=batch&&AcaFormFields.Get(request,"duplex").ValueKind==JsonValueKind.True;
  // Page closes over doc, so it is valid only after the zero check that follows.
  IntPtr doc=PdfNative.HPDF_New(IntPtr.Zero,IntPtr.Zero);
  IntPtr Page() { IntPtr p = PdfNative.HPDF_AddPage(doc); if(p==IntPtr.Zero)throw new InvalidOperationException("New page failed."); Check(PdfNative.HPDF_Page_SetWidth(p,612)); Check(PdfNative.HPDF_Page_SetHeight(p,792)); return p; }
@@ -61,26 +60,26 @@ internal static class ReferencePdfProof{private const string Lib="libhpdf.dll";i
     IntPtr loaded=HPDF_LoadPngImageFromFile(doc,Path.Combine(AppContext.BaseDirectory,"FormTemplates",name));if(loaded==IntPtr.Zero)throw new InvalidDataException("Missing form artwork.");images.Add(name,loaded);return loaded;}
   // Placement gives x and y from the top-left with a size, so the bottom edge is 792 - y - height.
   // The mailing page passes template page -1.
-  void Instruction(IntPtr page,string form,bool mailing,int templatePage){var (name,x,y,width,height)=ACAShared.AcaInstructionLayout.Placement(form,mailing,templatePage);Check(HPDF_Page_DrawImage(page,Image(name),x,792-y-height,width,height));}
+  void Instruction(IntPtr page,string form,bool mailing,int templatePage){var (name,x,y,width,height)=AcaInstructionLayout.Placement(form,mailing,templatePage);Check(HPDF_Page_DrawImage(page,Image(name),x,792-y-height,width,height));}
   IntPtr font=PdfNative.HPDF_GetFont(doc,"Helvetica",null);if(font==IntPtr.Zero)throw new InvalidOperationException("Fonts unavailable.");
   // Per-operator print alignment, read once and clamped to ±24 pt. Every RotatedField shifts by this.
   var (dataX,dataY)=ReadFieldOffsets();
   foreach(var record in items){
    // A batch uses one duplex choice for every record. A single record gets duplex only from the
    // duplex-proof contract.
-   string contract=ACAShared.AcaFormFields.Str(record,"contract",100); string type=ACAShared.AcaFormFields.Str(record,"recordType",100); bool duplex=batch?requestedDuplex:contract=="aca-duplex-proof-v1";
-   if(contract is not("aca-form-layout-qa-v2" or "aca-duplex-proof-v1"))throw new InvalidDataException("Invalid form packet.");
+   string contract=AcaFormFields.Str(record,"contract",100); string type=AcaFormFields.Str(record,"recordType",100); bool duplex=batch?requestedDuplex:contract==FormLayoutProof.DuplexContract;
+   if(contract is not(FormLayoutProof.Contract or FormLayoutProof.DuplexContract))throw new InvalidDataException("Invalid form packet.");
    // In a batch every record must match the request's recordType, so one PDF never mixes form
    // types.
-   if(type is not("1094-B" or "1094-C" or "1095-B" or "1095-C")||(batch&&type!=ACAShared.AcaFormFields.Str(request,"recordType",100)))throw new InvalidDataException("Unknown or mixed form.");
-   var year=ACAShared.AcaFormFields.Get(record,"taxYear");if(year.ValueKind!=JsonValueKind.Number||!year.TryGetInt32(out int ty)||ty!=2026)throw new InvalidDataException("TY2026 only.");
+   if(type is not("1094-B" or "1094-C" or "1095-B" or "1095-C")||(batch&&type!=AcaFormFields.Str(request,"recordType",100)))throw new InvalidDataException("Unknown or mixed form.");
+   var year=AcaFormFields.Get(record,"taxYear");if(year.ValueKind!=JsonValueKind.Number||!year.TryGetInt32(out int ty)||ty!=2026)throw new InvalidDataException("TY2026 only.");
    // 1095 records check the form inside recipient; 1094 records check it inside transmittal.
-   var e=ACAShared.AcaFormFields.Get(record,"employer");if(string.IsNullOrWhiteSpace(ACAShared.AcaFormFields.Str(e,"name",100)))throw new InvalidDataException("Employer required.");var r=ACAShared.AcaFormFields.Get(record,"recipient");var tt=ACAShared.AcaFormFields.Get(record,"transmittal");if(ACAShared.AcaFormFields.Str(type.StartsWith("1095")?r:tt,"form",100)!=type)throw new InvalidDataException("Mismatched form data.");
-   var plan=ACAShared.AcaSheetPlan.Build(record,duplex);
+   var e=AcaFormFields.Get(record,"employer");if(string.IsNullOrWhiteSpace(AcaFormFields.Str(e,"name",100)))throw new InvalidDataException("Employer required.");var r=AcaFormFields.Get(record,"recipient");var tt=AcaFormFields.Get(record,"transmittal");if(AcaFormFields.Str(type.StartsWith("1095")?r:tt,"form",100)!=type)throw new InvalidDataException("Mismatched form data.");
+   var plan=AcaSheetPlan.Build(record,duplex);
    // Every slot adds a page, including Blank ones, which stay empty. Mailing pages draw their text
    // lines first and then the mailing artwork. Form pages draw the template at full 612 × 792 and
    // then that page's marks.
-   foreach(var slot in plan){var pageHandle=Page();if(slot.Kind==ACAShared.AcaPageKind.Mailing){foreach(var line in ACAShared.AcaMailingLayout.Lines(record))Text(pageHandle,font,line.Value,line.X,line.BaselineY,line.FontSize);Instruction(pageHandle,type,true,-1);}else if(slot.Kind==ACAShared.AcaPageKind.Instructions){Instruction(pageHandle,type,false,slot.TemplatePage);}else if(slot.Kind!=ACAShared.AcaPageKind.Blank){int page=slot.TemplatePage;var back=Image(ACAShared.AcaFormFields.FileName(record,page));Check(HPDF_Page_DrawImage(pageHandle,back,0,0,612,792));foreach(var mark in ACAShared.AcaFormFields.Marks(record,page))RotatedField(pageHandle,font,mark,dataX,dataY);}}}
+   foreach(var slot in plan){var pageHandle=Page();if(slot.Kind==AcaPageKind.Mailing){foreach(var line in AcaMailingLayout.Lines(record))Text(pageHandle,font,line.Value,line.X,line.BaselineY,line.FontSize);Instruction(pageHandle,type,true,-1);}else if(slot.Kind==AcaPageKind.Instructions){Instruction(pageHandle,type,false,slot.TemplatePage);}else if(slot.Kind!=AcaPageKind.Blank){int page=slot.TemplatePage;var back=Image(AcaFormFields.FileName(record,page));Check(HPDF_Page_DrawImage(pageHandle,back,0,0,612,792));foreach(var mark in AcaFormFields.Marks(record,page))RotatedField(pageHandle,font,mark,dataX,dataY);}}}
   // The size limit is 512,000,000 bytes for a batch and 40,000,000 otherwise. A violation throws
   // InvalidDataException, reported as BAD_REQUEST.
   Check(PdfNative.HPDF_SaveToStream(doc));Check(PdfNative.HPDF_ResetStream(doc));uint size=PdfNative.HPDF_GetStreamSize(doc);if(size<150||size>(batch?512_000_000:40_000_000))throw new InvalidDataException("PDF size limit exceeded.");
