@@ -63,14 +63,13 @@ public static class XlsViaExcel
             excel.AutomationSecurity = 3; // msoAutomationSecurityForceDisable
             workbooks = excel.Workbooks;
             dynamic wbs = workbooks;
-            object? openResult;
             try
             {
                 // The positional arguments are FileName, UpdateLinks (0), ReadOnly (true), Format,
                 // Password, WriteResPassword, IgnoreReadOnlyRecommended (true), Origin, Delimiter,
                 // Editable (false), Notify (false), Converter, AddToMru (false), Local (true) and
                 // CorruptLoad.
-                openResult = wbs.Open(filename, 0, true, Type.Missing, password, "", true, Type.Missing, Type.Missing, false, false, Type.Missing, false, true, Type.Missing);
+                workbook = wbs.Open(filename, 0, true, Type.Missing, password, "", true, Type.Missing, Type.Missing, false, false, Type.Missing, false, true, Type.Missing);
             }
             catch (COMException)
             {
@@ -78,7 +77,6 @@ public static class XlsViaExcel
                 // code.
                 return new(false, null, "OPEN_FAILED", "Excel could not open this workbook. Check that its opening password is correct; no workbook changes were made.");
             }
-            workbook = openResult;
             dynamic wb = workbook;
             worksheets = wb.Worksheets;
             dynamic wss = worksheets;
@@ -113,7 +111,7 @@ public static class XlsViaExcel
                         return new(false, null, "SIZE_LIMIT", "Worksheet exceeds supported read-only import limits.");
                     // Value2 is a 2-D array for a multi-cell range and a single value for one
                     // cell. The array's lower bounds are read rather than assumed.
-                    object? values = ((dynamic)used).Value2;
+                    object? values = range.Value2;
                     var rowsOut = new List<object?>();
                     if (values is Array arr && arr.Rank == 2)
                     {
