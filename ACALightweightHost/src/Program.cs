@@ -6,15 +6,8 @@
  * walks the worksheets in order, and in every case closes the workbook, quits Excel and releases
  * each COM object it acquired.
  */
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
 
 namespace ACALightweightHost;
 
