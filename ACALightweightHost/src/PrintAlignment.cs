@@ -67,7 +67,7 @@ internal static class PrintAlignment
         for (int i = 0; i < 6; i++)
         {
             window.Controls.Add(new Label { Text = names[i], Left = 18, Top = 58 + i * 30, Width = 180 });
-            boxes[i] = new NumericUpDown { Minimum = -24, Maximum = 24, DecimalPlaces = 1, Increment = 0.5m, Value = (decimal)values[i], Left = 210, Top = 55 + i * 30, Width = 80 };
+            boxes[i] = new NumericUpDown { Minimum = (decimal)-Limit, Maximum = (decimal)Limit, DecimalPlaces = 1, Increment = 0.5m, Value = (decimal)values[i], Left = 210, Top = 55 + i * 30, Width = 80 };
             window.Controls.Add(boxes[i]);
         }
         var save = new Button { Text = "Save", Left = 160, Top = 245, Width = 85, DialogResult = DialogResult.OK };
