@@ -279,9 +279,9 @@ internal static class AcaIrsAatsExporter
     /// the registration and usage calls come next, and only then is anything written, so any
     /// earlier failure leaves the folder unchanged.
     /// </summary>
-    internal static object WritePairs(string payloadJson, string folder, string aatsTcc, string role = "aats-developer")
+    internal static object WritePairs(string payloadJson, string folder, string tcc, string role = "aats-developer")
     {
-        if (string.IsNullOrWhiteSpace(aatsTcc) || !TccPattern.IsMatch(aatsTcc)) throw new InvalidDataException("Save a valid AIR TCC for the selected role first.");
+        if (string.IsNullOrWhiteSpace(tcc) || !TccPattern.IsMatch(tcc)) throw new InvalidDataException("Save a valid AIR TCC for the selected role first.");
         // Relative paths such as out\files are rejected; the 100,000,000-byte cap applies to the
         // UTF-8 size of the whole JSON.
         if (!Path.IsPathFullyQualified(folder)) throw new InvalidDataException("Choose a secure local folder."); if (Utf8.GetByteCount(payloadJson) > 100_000_000) throw new InvalidDataException("Export is too large.");
@@ -362,12 +362,12 @@ internal static class AcaIrsAatsExporter
             do
             {
                 var stamp = unique.ToString("yyyyMMdd'T'HHmmssfff'Z'", System.Globalization.CultureInfo.InvariantCulture);
-                dataName = $"1094{letter}_Request_{aatsTcc}_{stamp}.xml"; manifestName = "Manifest_" + dataName;
+                dataName = $"1094{letter}_Request_{tcc}_{stamp}.xml"; manifestName = "Manifest_" + dataName;
                 unique = unique.AddMilliseconds(1);
             } while (File.Exists(Path.Combine(folder, dataName)) || File.Exists(Path.Combine(folder, manifestName)) || prepared.Any(p => p.DataName == dataName));
             // The manifest takes its own timestamp, so it can differ slightly from the stamp in
             // the file name.
-            var manifestBytes = ToBytes(MakeManifest(profile, settings, letter, aatsTcc, dataName, recipientCount, payerCount, dataBytes, DateTime.UtcNow));
+            var manifestBytes = ToBytes(MakeManifest(profile, settings, letter, tcc, dataName, recipientCount, payerCount, dataBytes, DateTime.UtcNow));
             CheckXsd(manifestBytes, schemas, "AIR AATS manifest");
             prepared.Add(new PendingPair(letter, dataName, dataBytes, manifestName, manifestBytes, recipientCount));
         }
